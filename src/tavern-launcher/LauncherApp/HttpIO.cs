@@ -20,7 +20,7 @@ public sealed class PortalClient : IDisposable
     public PortalClient(string baseUrl, string certPath)
     {
         var uri = new System.Uri(baseUrl);
-        if (uri.Scheme == "http" && uri.Host is not ("127.0.0.1" or "localhost" or "::1"))
+        if (uri.Scheme == "http" && uri.Host is not ("127.0.0.1" or "localhost" or "[::1]"))
             throw new PortalException("远程登录服务器必须使用 https。");
         if (File.Exists(certPath)) _pinned = new X509Certificate2(certPath);
         // 自签名证书过不了常规校验链；改认随包证书的指纹。
