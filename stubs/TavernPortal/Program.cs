@@ -93,8 +93,9 @@ app.MapGet("/api/health", () => Results.Json(new { ok = true }));
 app.MapPost("/api/register", (Credentials c) =>
 {
     if (string.IsNullOrWhiteSpace(c.Username) || string.IsNullOrEmpty(c.Password)) return Error(400, "账号和密码都要填。");
-    if (accounts.Exists(a => a.Username.Equals(c.Username, StringComparison.OrdinalIgnoreCase))) return Error(409, "这个账号名已经有人用了。");
-    var account = new Account((uint)accounts.Count + 1, c.Username.Trim(), c.Password) { IsGm = accounts.Count == 0 };
+    var name = c.Username.Trim();
+    if (accounts.Exists(a => a.Username.Equals(name, StringComparison.OrdinalIgnoreCase))) return Error(409, "这个账号名已经有人用了。");
+    var account = new Account((uint)accounts.Count + 1, name, c.Password) { IsGm = accounts.Count == 0 };
     accounts.Add(account);
     return Results.Json(Session(account));
 });
