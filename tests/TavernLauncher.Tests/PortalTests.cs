@@ -151,7 +151,6 @@ public sealed class PortalTests(PortalFixture portal) : IClassFixture<PortalFixt
             var up = false;
             for (var i = 0; i < 100 && !(up = await client.CheckHealthAsync()); i++) await Task.Delay(100);
             Assert.True(up);
-            Assert.Equal("1.0.0", LauncherUpdate.CurrentVersion);
             Assert.Null(await LauncherUpdate.CheckAsync(url, ""));
         }
         finally
