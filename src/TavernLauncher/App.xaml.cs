@@ -2,7 +2,8 @@ using System;
 using System.Threading;
 using System.Windows;
 
-namespace TavernLauncher {
+namespace TavernLauncher;
+
 public partial class App : Application
 {
     private const string MutexName = @"Local\IceveilHold.Launcher";
@@ -94,5 +95,4 @@ public partial class App : Application
             }
         }
     }
-}
 }
