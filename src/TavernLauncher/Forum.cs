@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Text.Json;
-
-using static System.Text.Json.JsonElement;
 
 namespace TavernLauncher;
 
